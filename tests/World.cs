@@ -60,13 +60,13 @@ internal sealed class World : IDisposable
     }
 
     /// <summary>
-    /// Bjorn looks at Astrid and holds the Use key.
+    /// Bjorn looks at Astrid and holds the Use key, the Hud showing his screen by default.
     /// </summary>
-    public void Revive(float seconds)
+    public void Revive(float seconds, Player viewer = null)
     {
         Bjorn.m_hoveringCreature = Astrid;
         ZInput.Hold(Bjorn, "Use", true);
-        Frames(seconds, Bjorn);
+        Frames(seconds, viewer ?? Bjorn);
         ZInput.Hold(Bjorn, "Use", false);
     }
 
@@ -80,6 +80,7 @@ internal sealed class World : IDisposable
         Object.Destroy(Plugin);
         Chainloader.PluginInfos.Clear();
         ZInput.s_held.Clear();
+        Game.s_profiles.Clear();
         System.Console.SetOut(console);
     }
 }
