@@ -22,6 +22,7 @@ for (var frame = 0; frame < 30; frame++) game.Frame(0.1f, bjorn);
 bjorn.m_hoveringCreature = astrid;
 game.Frame(0.1f, bjorn);
 Screen("Bjorn", bjorn);
+foreach (var pin in Minimap.instance.m_pins) System.Console.WriteLine($"Bjorn's map: {pin.m_type} pin \"{pin.m_name}\" at {pin.m_pos}");
 
 System.Console.WriteLine("Bjorn holds the Use key over Astrid.");
 ZInput.Hold(bjorn, "Use", true);
@@ -32,6 +33,7 @@ for (var frame = 1; frame <= 50 && !astrid.IsDead() && astrid.GetHealth() <= 1f;
 }
 ZInput.Hold(bjorn, "Use", false);
 foreach (var (player, text) in MessageHud.instance.m_shown) System.Console.WriteLine($"{player} sees: {text}");
+System.Console.WriteLine($"Map pins left: {Minimap.instance.m_pins.Count}");
 System.Console.WriteLine($"Astrid stands with {astrid.GetHealth()} of {astrid.GetMaxHealth()} health; dead: {astrid.IsDead()}.");
 
 static void Screen(string name, Player viewer)

@@ -113,6 +113,7 @@ internal static class Hooks
         f(typeof(Humanoid), nameof(Humanoid.StartAttack), nameof(AllowControl));
         f(typeof(InventoryGui), nameof(InventoryGui.Show), nameof(AllowInventory));
         f(typeof(Hud), nameof(Hud.UpdateCrosshair), postfix: nameof(Crosshair), postfixPriority: Priority.Last);
+        f(typeof(Hud), nameof(Hud.Update), postfix: nameof(TickMarkers));
         f(typeof(ZNet), nameof(ZNet.Awake), postfix: nameof(RegisterWorldRpc));
         f(typeof(BaseAI), nameof(BaseAI.FindEnemy), transpiler: nameof(SkipDownedTargets));
         f(typeof(MonsterAI), nameof(MonsterAI.SetTarget), nameof(AllowNewTarget));
@@ -344,6 +345,10 @@ internal static class Hooks
         try { ReviveSession.UpdateHud(__instance, player); }
             catch (Exception error) { ReviveSession.Fail(player, error); }
     }
+    /// <summary>
+    /// Markers catches its own exceptions and switches itself off.
+    /// </summary>
+    private static void TickMarkers(Hud __instance) => Markers.Tick(__instance);
     /// <summary>
     /// Takes the place of the m_aiSkipTarget field load. The Character reference already on the
     /// stack becomes the argument and a bool comes back, so the stack shape is unchanged.

@@ -17,7 +17,7 @@ public class LoadTests
     {
         using var world = new World();
         Assert.True(world.Plugin.Ready);
-        Assert.Equal(23, Patched);
+        Assert.Equal(24, Patched);
         Assert.True(((ConfigurationManagerAttributes)world.Plugin.Seconds.Description.Tags[0]).IsAdminOnly);
         Localization.instance.SetLanguage("Ukrainian");
         Assert.Equal("Вас підняли.", Localization.instance.Localize("$gr_up"));
