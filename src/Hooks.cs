@@ -269,15 +269,15 @@ internal static class Hooks
     {
         ZNetView z = View(__instance);
         if (!z || !z.IsValid()) return;
-        z.Register<ZDOID>("MeldaZo_Request", (sender, id) => ReviveSession.ReceiveRevive(__instance, sender, id));
-        z.Register<ZDOID>("MeldaZo_Thanks", (sender, id) => ReviveSession.ReceiveThanks(__instance, sender, id));
+        z.Register<ZDOID>(ReviveSession.RequestRpc, (sender, id) => ReviveSession.ReceiveRevive(__instance, sender, id));
+        z.Register<ZDOID>(ReviveSession.ThanksRpc, (sender, id) => ReviveSession.ReceiveThanks(__instance, sender, id));
     }
     /// <summary>
     /// The routed RPC is registered once per ZNet instance and carries a single string.
     /// </summary>
     private static void RegisterWorldRpc()
     {
-        ZRoutedRpc.instance.Register<string>("MeldaZo_Light", ReviveSession.ReceiveLight);
+        ZRoutedRpc.instance.Register<string>(ReviveSession.LightRpc, ReviveSession.ReceiveLight);
     }
     private static bool AllowControl(Character __instance) => !ReviveSession.Blocked(__instance);
     /// <summary>
