@@ -76,7 +76,7 @@ internal static class Hooks
         setPlaceMode = Delegate<Action<Player, PieceTable>>(typeof(Player), "SetPlaceMode", typeof(PieceTable));
         LoadPovExclusions();
         // An empty signature means the target is found by name alone.
-        void f(Type type, string name, string prefix = null, string postfix = null, string transpiler = null,
+        void Hook(Type type, string name, string prefix = null, string postfix = null, string transpiler = null,
             int prefixPriority = Priority.Normal, int postfixPriority = Priority.Normal, params Type[] signature)
         {
             MethodInfo target = Target(type, name, signature.Length == 0 ? null : signature);
@@ -87,36 +87,36 @@ internal static class Hooks
             method == null ? null : new HarmonyMethod(Target(typeof(Hooks), method), priority);
         // Harmony runs higher priorities first, so int.MinValue makes this the last prefix to
         // decide whether vanilla CheckDeath runs.
-        f(typeof(Character), nameof(Character.CheckDeath), prefix: nameof(CheckDeath), prefixPriority: int.MinValue);
+        Hook(typeof(Character), nameof(Character.CheckDeath), prefix: nameof(CheckDeath), prefixPriority: int.MinValue);
         // Positional arguments supply prefix, postfix and transpiler; Priority.First applies to
         // the prefix only.
-        f(typeof(Character), nameof(Character.ApplyDamage), nameof(BeforeApplyDamage), nameof(AfterApplyDamage), nameof(TraceLethalDamage), Priority.First);
-        f(typeof(Character), nameof(Character.RPC_Damage), nameof(BeforeDamageRpc), prefixPriority: Priority.First);
-        f(typeof(Character), nameof(Character.SetHealth), nameof(BeforeSetHealth));
-        f(typeof(Player), nameof(Player.OnDeath), nameof(BeforeRealDeath), prefixPriority: Priority.First);
-        f(typeof(Player), nameof(Player.Awake), postfix: nameof(RegisterPlayerRpc));
+        Hook(typeof(Character), nameof(Character.ApplyDamage), nameof(BeforeApplyDamage), nameof(AfterApplyDamage), nameof(TraceLethalDamage), Priority.First);
+        Hook(typeof(Character), nameof(Character.RPC_Damage), nameof(BeforeDamageRpc), prefixPriority: Priority.First);
+        Hook(typeof(Character), nameof(Character.SetHealth), nameof(BeforeSetHealth));
+        Hook(typeof(Player), nameof(Player.OnDeath), nameof(BeforeRealDeath), prefixPriority: Priority.First);
+        Hook(typeof(Player), nameof(Player.Awake), postfix: nameof(RegisterPlayerRpc));
         // Priority.Last postfixes run after other plugins' postfixes have adjusted the same state
         // or result.
-        f(typeof(Player), nameof(Player.OnSpawned), postfix: nameof(OnSpawned), postfixPriority: Priority.Last);
-        f(typeof(Player), nameof(Player.OnDestroy), postfix: nameof(PlayerDestroyed));
-        f(typeof(Player), nameof(Player.Update), postfix: nameof(PlayerUpdate), postfixPriority: Priority.Last);
-        f(typeof(Player), nameof(Player.Save), nameof(PlayerSaving));
-        f(typeof(Player), nameof(Player.SetControls), nameof(AllowSetControls));
-        f(typeof(Player), nameof(Player.TakeInput), postfix: nameof(BlockPlayerActions), postfixPriority: Priority.Last);
+        Hook(typeof(Player), nameof(Player.OnSpawned), postfix: nameof(OnSpawned), postfixPriority: Priority.Last);
+        Hook(typeof(Player), nameof(Player.OnDestroy), postfix: nameof(PlayerDestroyed));
+        Hook(typeof(Player), nameof(Player.Update), postfix: nameof(PlayerUpdate), postfixPriority: Priority.Last);
+        Hook(typeof(Player), nameof(Player.Save), nameof(PlayerSaving));
+        Hook(typeof(Player), nameof(Player.SetControls), nameof(AllowSetControls));
+        Hook(typeof(Player), nameof(Player.TakeInput), postfix: nameof(BlockPlayerActions), postfixPriority: Priority.Last);
         // AllowControl is reused as a prefix here and below: returning false skips the vanilla
         // action while the character is blocked.
-        f(typeof(Player), nameof(Player.UpdateDodge), nameof(AllowControl));
-        f(typeof(Character), nameof(Character.UpdateMotion), nameof(StopMotion));
-        f(typeof(Character), nameof(Character.Jump), nameof(AllowControl));
-        f(typeof(Humanoid), nameof(Humanoid.UseItem), nameof(AllowControl));
-        f(typeof(Humanoid), nameof(Humanoid.DropItem), nameof(AllowControl));
-        f(typeof(Humanoid), nameof(Humanoid.StartAttack), nameof(AllowControl));
-        f(typeof(InventoryGui), nameof(InventoryGui.Show), nameof(AllowInventory));
-        f(typeof(Hud), nameof(Hud.UpdateCrosshair), postfix: nameof(Crosshair), postfixPriority: Priority.Last);
-        f(typeof(Hud), nameof(Hud.Update), postfix: nameof(TickMarkers));
-        f(typeof(ZNet), nameof(ZNet.Awake), postfix: nameof(RegisterWorldRpc));
-        f(typeof(BaseAI), nameof(BaseAI.FindEnemy), transpiler: nameof(SkipDownedTargets));
-        f(typeof(MonsterAI), nameof(MonsterAI.SetTarget), nameof(AllowNewTarget));
+        Hook(typeof(Player), nameof(Player.UpdateDodge), nameof(AllowControl));
+        Hook(typeof(Character), nameof(Character.UpdateMotion), nameof(StopMotion));
+        Hook(typeof(Character), nameof(Character.Jump), nameof(AllowControl));
+        Hook(typeof(Humanoid), nameof(Humanoid.UseItem), nameof(AllowControl));
+        Hook(typeof(Humanoid), nameof(Humanoid.DropItem), nameof(AllowControl));
+        Hook(typeof(Humanoid), nameof(Humanoid.StartAttack), nameof(AllowControl));
+        Hook(typeof(InventoryGui), nameof(InventoryGui.Show), nameof(AllowInventory));
+        Hook(typeof(Hud), nameof(Hud.UpdateCrosshair), postfix: nameof(Crosshair), postfixPriority: Priority.Last);
+        Hook(typeof(Hud), nameof(Hud.Update), postfix: nameof(TickMarkers));
+        Hook(typeof(ZNet), nameof(ZNet.Awake), postfix: nameof(RegisterWorldRpc));
+        Hook(typeof(BaseAI), nameof(BaseAI.FindEnemy), transpiler: nameof(SkipDownedTargets));
+        Hook(typeof(MonsterAI), nameof(MonsterAI.SetTarget), nameof(AllowNewTarget));
     }
     /// <summary>
     /// DeclaredMethod searches only the given type and not its base types. A miss throws, and Awake
@@ -267,10 +267,10 @@ internal static class Hooks
     /// </summary>
     private static void RegisterPlayerRpc(Player __instance)
     {
-        ZNetView z = View(__instance);
-        if (!z || !z.IsValid()) return;
-        z.Register<ZDOID>(ReviveSession.RequestRpc, (sender, id) => ReviveSession.ReceiveRevive(__instance, sender, id));
-        z.Register<ZDOID>(ReviveSession.ThanksRpc, (sender, id) => ReviveSession.ReceiveThanks(__instance, sender, id));
+        ZNetView netView = View(__instance);
+        if (!netView || !netView.IsValid()) return;
+        netView.Register<ZDOID>(ReviveSession.RequestRpc, (sender, id) => ReviveSession.ReceiveRevive(__instance, sender, id));
+        netView.Register<ZDOID>(ReviveSession.ThanksRpc, (sender, id) => ReviveSession.ReceiveThanks(__instance, sender, id));
     }
     /// <summary>
     /// The routed RPC is registered once per ZNet instance and carries a single string.
@@ -386,13 +386,13 @@ internal static class Hooks
         FieldInfo skipField = AccessTools.DeclaredField(typeof(Character), nameof(Character.m_aiSkipTarget));
         MethodInfo closest = Target(typeof(Player), nameof(Player.GetClosestPlayer), new[] { typeof(Vector3), typeof(float) });
         MethodInfo skipHelper = Target(typeof(Hooks), nameof(SkipTarget)), closestHelper = Target(typeof(Hooks), nameof(ClosestStandingPlayer));
-        bool sense = false, hunt = false;
+        bool skipRewritten = false, closestRewritten = false;
         foreach (CodeInstruction instruction in instructions)
         {
-            if (instruction.LoadsField(skipField)) { instruction.opcode = OpCodes.Call; instruction.operand = skipHelper; sense = true; }
-            else if (instruction.Calls(closest)) { instruction.operand = closestHelper; hunt = true; }
+            if (instruction.LoadsField(skipField)) { instruction.opcode = OpCodes.Call; instruction.operand = skipHelper; skipRewritten = true; }
+            else if (instruction.Calls(closest)) { instruction.operand = closestHelper; closestRewritten = true; }
             yield return instruction;
         }
-        if (!sense || !hunt) throw new InvalidOperationException("Missing vanilla AI target-selection instructions.");
+        if (!skipRewritten || !closestRewritten) throw new InvalidOperationException("Missing vanilla AI target-selection instructions.");
     }
 }
