@@ -167,7 +167,7 @@ internal static class Markers
                 var label = new GameObject("Label", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
                 label.rectTransform.SetParent(root, false);
                 label.rectTransform.anchoredPosition = new Vector2(0f, -22f);
-                label.rectTransform.sizeDelta = new Vector2(220f, 44f);
+                label.rectTransform.sizeDelta = new Vector2(MarkSize.x, 44f);
                 // Borrows the font of the Hud's hover text when it exists; otherwise the label
                 // keeps the TextMeshPro default.
                 var source = hud.m_hoverName;
